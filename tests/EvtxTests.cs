@@ -1,0 +1,100 @@
+namespace evtx.Tests
+{
+    using System;
+    using System.Diagnostics;
+    using System.IO;
+    using System.Linq;
+    using Xunit;
+
+    /// <summary>
+    /// Runs evtx.exe under Mono in its own process, with the arguments a user types.
+    /// </summary>
+    public class EvtxTests
+    {
+        private static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
+
+        private static readonly string Sample = Path.Combine(Dir, "events.xml");
+
+        [Fact]
+        public void InitPrintsCountAndFirstAndLastIds()
+        {
+            var result = Run("init", Sample);
+
+            var expected = new[]
+            {
+                "total = 5",
+                "****START RESULT***",
+                "0 " + EvtxHelper.GenerateEventGuid("HOST-A", 1003),
+                "5 " + EvtxHelper.GenerateEventGuid("HOST-A", 1001),
+            };
+            Assert.Equal(expected, Lines(result.Output));
+            Assert.Equal(string.Empty, result.Error);
+        }
+
+        [Fact]
+        public void QueryFromStartGivesFirstPageInEitherDirection()
+        {
+            Assert.Equal(new[] { "4634", "6005" }, EventIds(Run("query", Sample + ";-1;-1;desc;2").Output));
+            Assert.Equal(new[] { "4624", "4625", "7036" }, EventIds(Run("query", Sample + ";-1;-1;ASC;3").Output));
+        }
+
+        [Fact]
+        public void QueryFromInitIdStartsAtThatEventOrJustAfterIt()
+        {
+            var firstId = Lines(Run("init", Sample).Output)[2].Split(' ')[1];
+
+            Assert.Equal(new[] { "4634", "6005" }, EventIds(Run("query", Sample + ";" + firstId + ";-1;desc;2").Output));
+            Assert.Equal(new[] { "6005", "7036" }, EventIds(Run("query", Sample + ";" + firstId + ";-1;desc;2;true").Output));
+            Assert.Equal(new[] { "4634", "6005" }, EventIds(Run("query", Sample + ";12345;-1;desc;2;true").Output));
+        }
+
+        [Fact]
+        public void QueryPrintsMessageOrDataValuesAndAuditLevels()
+        {
+            var events = Events(Run("query", Sample + ";-1;-1;asc").Output);
+
+            Assert.Equal(new[] { "Audit Success", "Audit Failure", string.Empty, string.Empty, "Audit Success" }, events.Select(e => e[10]));
+            Assert.Equal(new[] { "An account failed to log on.", string.Empty }, events[1].Skip(12));
+            Assert.Equal(new[] { "[TALRITO_SEP]", "Windows Update[TALRITO_SEP]", "running[TALRITO_SEP]", string.Empty }, events[2].Skip(12));
+            Assert.Equal(new[] { string.Empty, string.Empty }, events[3].Skip(12));
+            Assert.Equal("S-1-5-18", events[2][11]);
+        }
+
+        private static (string Output, string Error) Run(params string[] args)
+        {
+            var info = new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(Dir, "evtx.exe") }.Concat(args).Select(a => "\"" + a + "\"")))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            using (var process = Process.Start(info))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return (output, error.Result);
+            }
+        }
+
+        private static string[] Lines(string output)
+        {
+            return output.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        /// <summary>
+        /// Splits query output into events, each a list of its lines without the prefix.
+        /// </summary>
+        private static string[][] Events(string output)
+        {
+            return output.Split(new[] { "******START Event******" + Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(e => e.Split(new[] { Environment.NewLine }, StringSplitOptions.None).Select(l => l.StartsWith("******") ? l.Substring(6) : l).ToArray())
+                .ToArray();
+        }
+
+        private static string[] EventIds(string output)
+        {
+            return Events(output).Select(e => e[4]).ToArray();
+        }
+    }
+}
