@@ -3,6 +3,8 @@ using System.Diagnostics.Eventing.Reader;
 using System.Linq;
 using log4net;
 
+[assembly: log4net.Config.XmlConfigurator]
+
 namespace evtx
 {
     class Program
@@ -80,7 +82,7 @@ namespace evtx
             }
             catch (Exception exc)
             {
-                logger.Error("Error at Main:/n" + exc);
+                logger.Error("Error at Main:\n" + exc);
             }
         }
     }

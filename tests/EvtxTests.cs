@@ -60,6 +60,27 @@ namespace evtx.Tests
             Assert.Equal("S-1-5-18", events[2][11]);
         }
 
+        [Fact]
+        public void MistakesAreReportedOnStandardErrorOnly()
+        {
+            var cases = new[]
+            {
+                new { Args = new string[0], Message = "EVTX Parser arguments missing" },
+                new { Args = new[] { "count", Sample }, Message = "evtx Parser does not support method: count" },
+                new { Args = new[] { "query", Sample + ";-1" }, Message = "EVTX Parser query method missing from and to id's to query" },
+                new { Args = new[] { "init", Sample + ".missing" }, Message = "FileNotFoundException" },
+                new { Args = new[] { "test", "x" }, Message = string.Empty },
+            };
+
+            foreach (var c in cases)
+            {
+                var result = Run(c.Args);
+                Assert.Equal(string.Empty, result.Output);
+                Assert.Contains(c.Message, result.Error);
+                Assert.Equal(c.Message == string.Empty, result.Error == string.Empty);
+            }
+        }
+
         private static (string Output, string Error) Run(params string[] args)
         {
             var info = new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(Dir, "evtx.exe") }.Concat(args).Select(a => "\"" + a + "\"")))
