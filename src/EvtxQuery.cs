@@ -25,13 +25,12 @@ namespace evtx
             {
                 DateTime fromTime = DateTime.Now.Subtract(new TimeSpan(0, 0, fromTimeDiff));
 
-                // Built from local time but marked Z, and the day is taken from the previous day
-                // while the year and month stay unchanged, so the window starts earlier than
-                // fromTime.
+                // Built from local time but marked Z; the year, month and day are taken from the
+                // previous day, so the window starts a day earlier than fromTime.
                 string fromTimeStr = string.Format(
                     "{0}-{1}-{2}T{3}:{4}:{5}.000000000Z",
-                    fromTime.Year,
-                    fromTime.Month.ToString("D2"),
+                    fromTime.AddDays(-1).Year,
+                    fromTime.AddDays(-1).Month.ToString("D2"),
                     fromTime.AddDays(-1).Day.ToString("D2"),
                     fromTime.Hour.ToString("D2"),
                     fromTime.Minute.ToString("D2"),

@@ -61,6 +61,22 @@ namespace evtx.Tests
         }
 
         [Fact]
+        public void QueryWithIdAndSecondsKeepsOnlyEventsInsideTheWindow()
+        {
+            // fromTime falls on the first of this month, so the window starts on the last day of
+            // the month before; the old event is older than any such window.
+            var now = DateTime.Now;
+            var secondsAgo = (int)(now - new DateTime(now.Year, now.Month, 1)).TotalSeconds;
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, "<Events>" + Event(1, now.AddDays(-40)) + Event(2, now.AddMinutes(-5)) + Event(3, now) + "</Events>");
+
+            var output = Run("query", file + ";" + EvtxHelper.GenerateEventGuid("TEST-HOST", 2) + ";" + secondsAgo + ";asc").Output;
+
+            File.Delete(file);
+            Assert.Equal(new[] { "2", "3" }, Events(output).Select(e => e[4]));
+        }
+
+        [Fact]
         public void MistakesAreReportedOnStandardErrorOnly()
         {
             var cases = new[]
@@ -116,6 +132,13 @@ namespace evtx.Tests
         private static string[] EventIds(string output)
         {
             return Events(output).Select(e => e[4]).ToArray();
+        }
+
+        private static string Event(int recordId, DateTime created)
+        {
+            return "<Event xmlns='http://schemas.microsoft.com/win/2004/08/events/event'><System><EventID>" + recordId
+                + "</EventID><TimeCreated SystemTime='" + created.ToUniversalTime().ToString("o")
+                + "'/><EventRecordID>" + recordId + "</EventRecordID><Channel>Application</Channel><Computer>TEST-HOST</Computer></System></Event>";
         }
     }
 }
