@@ -49,7 +49,7 @@ namespace evtx
 
             using (var reader = new EventLogReader(query))
             {
-                EventRecord record;
+                EventRecord record, lastEventRecord = null;
                 while ((record = reader.ReadEvent()) != null)
                 {
                     if (record.RecordId != null)
@@ -61,18 +61,17 @@ namespace evtx
                             totalEvents.firstEventGuid = EvtxHelper.GenerateEventGuid((EventLogRecord)record);
                         }
 
-                        // Only the id and machine of the last record read are kept, and they build
-                        // lastEventGuid after the loop; with no records this hashes an empty
-                        // machine name with id 0.
+                        // The last record read builds lastEventGuid after the loop; with no
+                        // records an empty machine name is hashed with id 0.
                         lastRecord = (long)record.RecordId;
                         machineName = record.MachineName;
+                        lastEventRecord = record;
                         total++;
                     }
                 }
 
-                // Uses the string overload because the loop keeps no record, so when the machine
-                // name is null this throws.
-                totalEvents.lastEventGuid = EvtxHelper.GenerateEventGuid(machineName, lastRecord);
+                // The record overload is used whenever a record was read, as for firstEventGuid.
+                totalEvents.lastEventGuid = lastEventRecord != null ? EvtxHelper.GenerateEventGuid((EventLogRecord)lastEventRecord) : EvtxHelper.GenerateEventGuid(machineName, lastRecord);
                 totalEvents.numberOfEvents = total;
             }
 

@@ -23,9 +23,9 @@ namespace evtx
             // A time filter is added only when both a start id and a time difference are given.
             if (from != -1 && fromTimeDiff != -1)
             {
-                DateTime fromTime = DateTime.Now.Subtract(new TimeSpan(0, 0, fromTimeDiff));
+                DateTime fromTime = DateTime.UtcNow.Subtract(new TimeSpan(0, 0, fromTimeDiff));
 
-                // Built from local time but marked Z; the year, month and day are taken from the
+                // Built from UTC time and marked Z; the year, month and day are taken from the
                 // previous day, so the window starts a day earlier than fromTime.
                 string fromTimeStr = string.Format(
                     "{0}-{1}-{2}T{3}:{4}:{5}.000000000Z",

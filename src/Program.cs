@@ -63,6 +63,7 @@ namespace evtx
                                 else
                                 {
                                     logger.Error("EVTX Parser query method missing from and to id's to query");
+                                    Environment.ExitCode = 1;
                                 }
                             }
 
@@ -83,6 +84,7 @@ namespace evtx
             catch (Exception exc)
             {
                 logger.Error("Error at Main:\n" + exc);
+                Environment.ExitCode = 1;
             }
         }
     }

@@ -29,6 +29,15 @@ namespace evtx.Tests
             };
             Assert.Equal(expected, Lines(result.Output));
             Assert.Equal(string.Empty, result.Error);
+
+            // The last event read has no machine name; its id must still lead a query to it.
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, "<Events>" + Event(1, DateTime.Now.AddHours(-1)).Replace("<Computer>TEST-HOST</Computer>", string.Empty) + Event(2, DateTime.Now) + "</Events>");
+            var lastId = Lines(Run("init", file).Output)[3].Split(' ')[1];
+            var output = Run("query", file + ";" + lastId + ";-1;desc;2").Output;
+
+            File.Delete(file);
+            Assert.Equal(new[] { "1" }, EventIds(output));
         }
 
         [Fact]
@@ -63,17 +72,19 @@ namespace evtx.Tests
         [Fact]
         public void QueryWithIdAndSecondsKeepsOnlyEventsInsideTheWindow()
         {
-            // fromTime falls on the first of this month, so the window starts on the last day of
-            // the month before; the old event is older than any such window.
-            var now = DateTime.Now;
-            var secondsAgo = (int)(now - new DateTime(now.Year, now.Month, 1)).TotalSeconds;
+            // fromTime falls on the first of this month in UTC, so the window starts on the last
+            // day of the month before; the old event is older than any such window. Run 14 hours
+            // ahead of UTC, the event 20 hours before fromTime must still be inside it.
+            var now = DateTime.UtcNow;
+            var fromTime = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc);
+            var secondsAgo = (int)(now - fromTime).TotalSeconds;
             var file = Path.GetTempFileName();
-            File.WriteAllText(file, "<Events>" + Event(1, now.AddDays(-40)) + Event(2, now.AddMinutes(-5)) + Event(3, now) + "</Events>");
+            File.WriteAllText(file, "<Events>" + Event(1, now.AddDays(-40)) + Event(2, fromTime.AddHours(-20)) + Event(3, now.AddMinutes(-5)) + Event(4, now) + "</Events>");
 
-            var output = Run("query", file + ";" + EvtxHelper.GenerateEventGuid("TEST-HOST", 2) + ";" + secondsAgo + ";asc").Output;
+            var output = RunIn("Etc/GMT-14", "query", file + ";" + EvtxHelper.GenerateEventGuid("TEST-HOST", 2) + ";" + secondsAgo + ";asc").Output;
 
             File.Delete(file);
-            Assert.Equal(new[] { "2", "3" }, Events(output).Select(e => e[4]));
+            Assert.Equal(new[] { "2", "3", "4" }, Events(output).Select(e => e[4]));
         }
 
         [Fact]
@@ -99,12 +110,25 @@ namespace evtx.Tests
 
         private static (string Output, string Error) Run(params string[] args)
         {
+            return RunIn(null, args);
+        }
+
+        /// <summary>
+        /// Runs evtx.exe with TZ set to the given time zone, or as the machine has it when null.
+        /// </summary>
+        private static (string Output, string Error) RunIn(string timeZone, params string[] args)
+        {
             var info = new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(Dir, "evtx.exe") }.Concat(args).Select(a => "\"" + a + "\"")))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
+            if (timeZone != null)
+            {
+                info.EnvironmentVariables["TZ"] = timeZone;
+            }
+
             using (var process = Process.Start(info))
             {
                 var error = process.StandardError.ReadToEndAsync();
