@@ -84,7 +84,7 @@ namespace evtx.Tests
             var output = RunIn("Etc/GMT-14", "query", file + ";" + EvtxHelper.GenerateEventGuid("TEST-HOST", 2) + ";" + secondsAgo + ";asc").Output;
 
             File.Delete(file);
-            Assert.Equal(new[] { "2", "3", "4" }, Events(output).Select(e => e[4]));
+            Assert.Equal(new[] { "2", "3", "4" }, EventIds(output));
         }
 
         [Fact]
