@@ -26,20 +26,19 @@ namespace evtx
                     switch (call)
                     {
                         case "init":
-                            EvtxInit evt1 = new EvtxInit();
-                            evt1.execute(args[1]);
+                            EvtxInit evtxInit = new EvtxInit();
+                            evtxInit.execute(args[1]);
                             break;
                         case "query":
                             {
                                 // The fields are file;fromId;fromSecondsAgo, then optional
-                                // direction, range (default 100) and isSkipFirst. The third field
-                                // is passed as the time difference, not as an upper id.
+                                // direction, range (default 100) and isSkipFirst.
                                 string[] inputs = args[1].Split(';');
                                 if (inputs.Length >= 3)
                                 {
                                     String filePath = inputs[0];
                                     String from = inputs[1];
-                                    String to = inputs[2];
+                                    String fromTimeDiffStr = inputs[2];
                                     string direction = "desc";
                                     int range = 100;
                                     bool isSkipFirst = false;
@@ -57,8 +56,8 @@ namespace evtx
                                     {
                                         if (!bool.TryParse(inputs[5], out isSkipFirst)) isSkipFirst = false;
                                     }
-                                    EvtxQuery evt2 = new EvtxQuery();
-                                    evt2.execute(filePath, from, to, range, isSkipFirst, direction);
+                                    EvtxQuery evtxQuery = new EvtxQuery();
+                                    evtxQuery.execute(filePath, from, fromTimeDiffStr, range, isSkipFirst, direction);
                                 }
                                 else
                                 {
