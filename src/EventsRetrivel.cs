@@ -38,8 +38,6 @@ namespace evtx
         {
             var totalEvents = new TotalEventsData();
             long total = 0;
-            long lastRecord = 0;
-            var machineName = string.Empty;
             var query = new EventLogQuery(filename, PathType.FilePath, xpathquery);
 
             if (direction == "desc")
@@ -63,15 +61,13 @@ namespace evtx
 
                         // The last record read builds lastEventGuid after the loop; with no
                         // records an empty machine name is hashed with id 0.
-                        lastRecord = (long)record.RecordId;
-                        machineName = record.MachineName;
                         lastEventRecord = record;
                         total++;
                     }
                 }
 
                 // The record overload is used whenever a record was read, as for firstEventGuid.
-                totalEvents.lastEventGuid = lastEventRecord != null ? EvtxHelper.GenerateEventGuid((EventLogRecord)lastEventRecord) : EvtxHelper.GenerateEventGuid(machineName, lastRecord);
+                totalEvents.lastEventGuid = lastEventRecord != null ? EvtxHelper.GenerateEventGuid((EventLogRecord)lastEventRecord) : EvtxHelper.GenerateEventGuid(string.Empty, 0);
                 totalEvents.numberOfEvents = total;
             }
 
