@@ -208,10 +208,10 @@ namespace evtx
         }
 
         /// <summary>
-        /// Despite the name this returns ticks, rounded down to a whole second: 12,345,678 ticks
-        /// become 10,000,000.
+        /// Returns the time's ticks rounded down to a whole second: 12,345,678 ticks become
+        /// 10,000,000.
         /// </summary>
-        public long TickToSeconds(DateTime time)
+        public long TicksRoundedToSecond(DateTime time)
         {
             return time.Ticks - (time.Ticks % SEC_TO_TICK);
         }
