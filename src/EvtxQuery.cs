@@ -105,7 +105,7 @@ namespace evtx
                 try
                 {
                     sb.Clear();
-                    sb.AppendLine((prefix + "START Event" + prefix));
+                    sb.AppendLine(prefix + "START Event" + prefix);
                     sb.AppendLine(this.GetLine(record.LogName));
                     sb.AppendLine(this.GetLine(record.Task));
                     sb.AppendLine(this.GetLine(record.TaskDisplayName));
@@ -157,7 +157,7 @@ namespace evtx
             string timeCreated = "";
             if (time != null)
             {
-                timeCreated = time != null ? ((DateTime)time).ToString("yyyyMMddHHmmss") : string.Empty;
+                timeCreated = ((DateTime)time).ToString("yyyyMMddHHmmss");
             }
 
             return prefix + timeCreated;
